@@ -1,0 +1,29 @@
+namespace Galmerel.Updater;
+
+internal static class UpdaterConfig
+{
+    public const string BaseUrl = "https://patch.example/";
+
+    /// <summary>
+    /// Shares its name with LocalVersionFile. One is fetched relative to BaseUrl and the other
+    /// lives in the install directory.
+    /// </summary>
+    public const string RemoteVersionFile = "updater_version.txt";
+
+    public const string RemoteManifestFile = "updater_manifest.txt";
+
+    public const string RemoteFilesPath = "files";
+
+    public const string LocalVersionFile = "updater_version.txt";
+
+    public const string PatcherExecutable = "Patcher.exe";
+
+    /// <summary>
+    /// Name without ".exe", as Process.GetProcessesByName expects.
+    /// </summary>
+    public const string PatcherProcessName = "Patcher";
+
+    public const string PatcherRestartArg = "--no-update-check";
+
+    public const string LogFile = "updater.log";
+}
