@@ -2,7 +2,11 @@ namespace Galmerel.Updater;
 
 internal static class UpdaterConfig
 {
-    public const string BaseUrl = "https://patch.example/";
+    /// <summary>
+    /// UPDATER_BASE_URL, when set, points the updater at another patch server, such as one on this
+    /// machine.
+    /// </summary>
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("UPDATER_BASE_URL") ?? "https://patch.example/";
 
     /// <summary>
     /// Shares its name with LocalVersionFile. One is fetched relative to BaseUrl and the other
