@@ -305,7 +305,15 @@ internal static class Program
     private static string ResolveLocal(string baseDir, string relativePath)
     {
         string normalized = relativePath.Replace('/', Path.DirectorySeparatorChar);
-        return Path.Combine(baseDir, normalized);
+        string fullPath = Path.GetFullPath(Path.Combine(baseDir, normalized));
+        // A rooted manifest path makes Combine drop baseDir, so the result has to be kept inside the
+        // install folder. The throw reaches Main as exit code 2 before any file is written.
+        if (!fullPath.StartsWith(Path.GetFullPath(baseDir), StringComparison.Ordinal))
+        {
+            throw new InvalidDataException($"manifest path '{relativePath}' leaves the install folder");
+        }
+
+        return fullPath;
     }
 
     private static int? TryParsePid(string[] args)

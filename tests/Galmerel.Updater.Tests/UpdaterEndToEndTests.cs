@@ -129,6 +129,18 @@ public sealed class UpdaterEndToEndTests : IDisposable
     }
 
     [Fact]
+    public void RootedManifestPathFailsWithoutWritingOutsideTheInstall()
+    {
+        string outside = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        ServeUpdate(2, (outside, Notes));
+
+        Assert.Equal(2, RunUpdater(baseUrl));
+
+        Assert.False(File.Exists(outside) || File.Exists(outside + ".new"));
+        AssertNothingApplied();
+    }
+
+    [Fact]
     public void DownloadCorruptOnceIsRetriedAndApplied()
     {
         ServeUpdate(2, ("notes.txt", Notes));
