@@ -44,7 +44,6 @@ internal static class Program
         Uri baseUri = new(normalizedBase);
 
         int remoteVersion;
-        string remoteText;
         try
         {
             string versionText = await http.GetStringAsync(new Uri(baseUri, UpdaterConfig.RemoteVersionFile)).ConfigureAwait(false);
@@ -67,7 +66,7 @@ internal static class Program
 
         // Failures from here on are not caught locally. They reach Main and yield exit code 2, and
         // no files have been swapped yet.
-        remoteText = await http.GetStringAsync(new Uri(baseUri, UpdaterConfig.RemoteManifestFile)).ConfigureAwait(false);
+        string remoteText = await http.GetStringAsync(new Uri(baseUri, UpdaterConfig.RemoteManifestFile)).ConfigureAwait(false);
         List<UpdateEntry> manifest = UpdateManifest.Parse(remoteText);
 
         List<UpdateEntry> queue = new();
@@ -136,8 +135,7 @@ internal static class Program
         for (int attempt = 1; attempt <= 2; attempt++)
         {
             await DownloadToFileAsync(http, uri, destPath).ConfigureAwait(false);
-            FileInfo info = new(destPath);
-            long actualSize = info.Length;
+            long actualSize = new FileInfo(destPath).Length;
             string actualHash = ComputeSha256(destPath);
             if (actualSize == entry.Size && string.Equals(actualHash, entry.Sha256, StringComparison.OrdinalIgnoreCase))
             {
@@ -161,7 +159,7 @@ internal static class Program
         response.EnsureSuccessStatusCode();
         await using Stream src = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
         // FileMode.Create truncates any leftover .new file from an earlier run.
-        await using FileStream dst = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        await using FileStream dst = new(destPath, FileMode.Create, FileAccess.Write, FileShare.None);
         await src.CopyToAsync(dst).ConfigureAwait(false);
     }
 
