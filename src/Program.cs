@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -47,7 +48,7 @@ internal static class Program
         try
         {
             string versionText = await http.GetStringAsync(new Uri(baseUri, UpdaterConfig.RemoteVersionFile)).ConfigureAwait(false);
-            remoteVersion = int.Parse(versionText.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+            remoteVersion = int.Parse(versionText.Trim(), CultureInfo.InvariantCulture);
         }
         catch (Exception ex)
         {
@@ -289,7 +290,7 @@ internal static class Program
         string text = File.ReadAllText(path).Trim();
         // A missing, unreadable or negative value counts as version 0, so any positive remote
         // version triggers an update.
-        return int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int value) && value >= 0
+        return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) && value >= 0
             ? value
             : 0;
     }
@@ -297,7 +298,7 @@ internal static class Program
     private static void WriteLocalVersion(string baseDir, int version)
     {
         string path = Path.Combine(baseDir, UpdaterConfig.LocalVersionFile);
-        File.WriteAllText(path, version.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        File.WriteAllText(path, version.ToString(CultureInfo.InvariantCulture));
     }
 
     private static string ResolveLocal(string baseDir, string relativePath)
@@ -320,7 +321,7 @@ internal static class Program
         // no value is ignored.
         for (int i = 0; i < args.Length - 1; i++)
         {
-            if (args[i] == "--pid" && int.TryParse(args[i + 1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int pid) && pid > 0)
+            if (args[i] == "--pid" && int.TryParse(args[i + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int pid) && pid > 0)
             {
                 return pid;
             }
